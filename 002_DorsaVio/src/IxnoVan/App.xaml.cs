@@ -1,0 +1,9 @@
+using System.Windows;
+using log4net;
+
+namespace IxnoVan
+{
+    public partial class App : Application
+    {
+    }
+}
