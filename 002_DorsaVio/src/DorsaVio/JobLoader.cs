@@ -6,7 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Xml;
-using DorsaVio.Models;
+using Models;
 
 namespace DorsaVio
 {

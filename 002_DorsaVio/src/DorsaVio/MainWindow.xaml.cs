@@ -21,8 +21,8 @@ using System.Globalization;
 using System.Net.NetworkInformation;
 using System.Security;
 using System.Web;
-using DorsaVio.Models;
-using DorsaVio.Services;
+using Models;
+using Services;
 using System.Threading;
 
 namespace DorsaVio
