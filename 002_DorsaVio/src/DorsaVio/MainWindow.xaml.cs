@@ -122,6 +122,10 @@ namespace DorsaVio
             {
                 jobQueryInterval.Start();
             }
+            if (jobFailTimeOut != null)
+            {
+                jobFailTimeOut.Start();
+            }
         }
 
         private void StopJobQuery()
