@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Threading.Tasks;
 using IxnoVan;
 using IxnoVan.Services;
@@ -94,6 +95,14 @@ namespace Tests
                 Servers.Set("apiEndpoint", "http://127.0.0.1:5180/");
                 api.Stop();
             }
+        }
+
+        [Fact]
+        public void ImageScalerFitsTheSideWithTheSmallerRatio()
+        {
+            // 22 x 25 inches on the 14 x 16 adult area: the width governs, 14 / 22.
+            var scale = typeof(ImageScaler).GetMethod("GetScaleMultiplier", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Equal(14.0 / 22, (double)scale.Invoke(new ImageScaler(), new object[] { 22.0, 25.0 }));
         }
 
         /// <summary>

@@ -15,6 +15,7 @@ namespace IxnoVan
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private System.Drawing.Image artwork_image { get; set; }
+        private Stream artwork_stream { get; set; }
         private Models.Job printJob { get; set; }
         /// <summary>
         /// Returns a three-element double array: new width in inches, new height in inches, and the
@@ -51,12 +52,26 @@ namespace IxnoVan
             log.DebugFormat("Resized image in inches will be: {0} x {1}", new_width / artwork_image.HorizontalResolution, new_height / artwork_image.VerticalResolution);
             //Resize the artwork image using the width and height just calculated
             var resized_image = ResizeImage(artwork_image, new_width, new_height);
-            //Save the resized image over the top of the original
-            resized_image.Save(networkPathToFile);
+            //Save the resized image over the top of the original, in the format its extension
+            //names. A URL can't be written to, so downloaded artwork is only measured.
+            if (!Uri.IsWellFormedUriString(networkPathToFile, UriKind.Absolute))
+            {
+                string extension = "*" + Path.GetExtension(networkPathToFile).ToUpperInvariant();
+                var encoder = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().FirstOrDefault(c => c.FilenameExtension.Split(';').Contains(extension));
+                if (encoder != null)
+                {
+                    resized_image.Save(networkPathToFile, encoder, null);
+                }
+                else
+                {
+                    resized_image.Save(networkPathToFile);
+                }
+            }
             // Disposing only happens after the save, because the resized image is drawn from the
-            // loaded artwork.
+            // loaded artwork, and GDI+ reads the artwork from its stream until it is disposed.
             artwork_image.Dispose();
             resized_image.Dispose();
+            artwork_stream.Dispose();
 
             return __doubles;
         }
@@ -115,7 +130,16 @@ namespace IxnoVan
             {
                 myStream = File.OpenRead(network_path_to_image);
             }
-            artwork_image = System.Drawing.Image.FromStream(myStream);
+            try
+            {
+                artwork_image = System.Drawing.Image.FromStream(myStream);
+            }
+            catch
+            {
+                // A file that is not an image is closed before the error goes on.
+                myStream.Dispose();
+                throw;
+            }
             // A TIFF is decoded a second time with WPF. Only its first frame is kept, re-encoded
             // as BMP, so any later frames are dropped.
             if (artwork_image.RawFormat.Equals(System.Drawing.Imaging.ImageFormat.Tiff))
@@ -123,25 +147,29 @@ namespace IxnoVan
                 var decoder = new TiffBitmapDecoder(myStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
                 BitmapSource bitmapSource = decoder.Frames[0];
 
-                // Convert Tiff to Bmp
-                using (var memstream = new MemoryStream())
-                {
-                    BmpBitmapEncoder encoder = new BmpBitmapEncoder();
-                    encoder.Frames.Add(BitmapFrame.Create(bitmapSource));
-                    encoder.Save(memstream);
-                    var bitmap = new System.Drawing.Bitmap(memstream);
-                    artwork_image = System.Drawing.Image.FromStream(memstream);
-                }
+                // Convert Tiff to Bmp. The BMP stream takes the TIFF's place as the one the
+                // image is read from, so it stays open.
+                var memstream = new MemoryStream();
+                BmpBitmapEncoder encoder = new BmpBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(bitmapSource));
+                encoder.Save(memstream);
+                var bitmap = new System.Drawing.Bitmap(memstream);
+                artwork_image.Dispose();
+                artwork_image = bitmap;
+                myStream.Dispose();
+                myStream = memstream;
             }
 
-            myStream.Dispose();
+            // GDI+ needs the stream for the image's lifetime, so it is disposed after the save.
+            artwork_stream = myStream;
 
             return artwork_image;
         }
 
         /// <summary>
-        /// The side with less room to spare decides the scale. For example, on the 14 x 16 adult
-        /// area, a 16 x 15 image has differences -2 and 1, so width governs: 14 / 16 = 0.875.
+        /// The side with the smaller ratio of area to image decides the scale. For example, on the
+        /// 14 x 16 adult area, a 16 x 15 image has ratios 0.875 and 1.07, so width governs: 14 / 16
+        /// = 0.875.
         /// </summary>
         private double GetScaleMultiplier(double image_width, double image_height)
         {
@@ -151,11 +179,11 @@ namespace IxnoVan
             log.DebugFormat("Maximum printable area is: {0} x {1}", max_width_for_print, max_height_for_print);
             //Default scale of 1:1
             double scale_factor = 1.0;
-            //Find the difference between the max print width and the image width, etc.
-            double width_difference = max_width_for_print - image_width;
-            double height_difference = max_height_for_print - image_height;
+            //Find the ratio of the max print width to the image width, etc.
+            double width_ratio = max_width_for_print / image_width;
+            double height_ratio = max_height_for_print / image_height;
             //Find whether the width or height of the image is larger relative to the frame
-            if (width_difference <= height_difference)
+            if (width_ratio <= height_ratio)
             {
                 if(image_width > max_width_for_print)  //If image width is larger than max width, then we need to scale it down
                 {

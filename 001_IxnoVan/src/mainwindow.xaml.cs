@@ -70,7 +70,7 @@ namespace IxnoVan
         {
             ApiKey = ConfigurationService.MachineToken;
 
-            log.DebugFormat("API Key is: {0}", ApiKey);
+            log.DebugFormat("API Key is set: {0}", !string.IsNullOrEmpty(ApiKey));
 
             SetupFolders();
 
@@ -154,6 +154,12 @@ namespace IxnoVan
 
         private void SetTimer()
         {
+            // The previous scan's timer is disposed, so it can't fire ResetJob for this one.
+            if (jobTimer != null)
+            {
+                jobTimer.Dispose();
+            }
+
             // Create a timer with the configured interval.
             jobTimer = new System.Timers.Timer(int.Parse(ConfigurationService.JobTimeInterval));
 
@@ -231,8 +237,7 @@ namespace IxnoVan
             JobIdField.IsEnabled = false;
             JobLoadButton.IsEnabled = false;
 
-            // Each call makes a new timer and does not dispose the previous one, so a timer
-            // created earlier can still fire ResetJob.
+            // Each call makes a new timer in place of the previous one.
             SetTimer();
             jobTimer.Start();
         }
@@ -256,10 +261,15 @@ namespace IxnoVan
             {
                 // Activity is reported only when a job id can be read from the file name. Files
                 // are moved to the hot folder only in that case too.
-                SetJobActivity(job_id, "scanned");
 
-                // Copy files from temp to printer hot folder
-                CopyTempFilesToHotFolder();
+                // Copy files from temp to printer hot folder, and mark the job once they are there
+                if (!CopyTempFilesToHotFolder())
+                {
+                    CurrentJobFailed("Could not move the files to the printer hot folder. Please contact a supervisor.");
+                    return;
+                }
+
+                SetJobActivity(job_id, "scanned");
             }
 
             Dispatcher.Invoke(new Action(() => EnableJobEntry()));
@@ -510,6 +520,9 @@ namespace IxnoVan
 
                 if (CurrentJob != null)
                 {
+                    // The job is held here, since the reset timer may clear CurrentJob, or a new
+                    // scan replace it, while its files download.
+                    Job job = CurrentJob;
                     string art_path = CurrentJob.artwork_file_path.Split('?')[0];
                     string ksf_file_name = art_path.Split('/').Last<string>();
 
@@ -523,12 +536,13 @@ namespace IxnoVan
                         // file when none are found, then complete the job load.
                         _ = Task.Run(async () =>
                         {
+                            bool filesLoaded = false;
                             try
                             {
                                 RipFileService ripFileService = new RipFileService();
                                 // int.Parse throws on a non-numeric job number. The catch below
-                                // reports that throw, and finally still completes the load.
-                                int job_num = int.Parse(CurrentJob.job_number);
+                                // reports that throw, and finally fails the load.
+                                int job_num = int.Parse(job.job_number);
 
                                 int downloadedCount = await ripFileService.DownloadAllRipFiles(job_num, temp_path);
 
@@ -536,33 +550,48 @@ namespace IxnoVan
 
                                 if (downloadedCount == 0)
                                 {
-                                    artworkLoaded = await DownloadKornitArtwork(CurrentJob.kornit_file_name, CurrentJob.artwork_file_path, temp_path);
+                                    artworkLoaded = await DownloadKornitArtwork(job.kornit_file_name, job.artwork_file_path, temp_path);
                                 }
+
+                                filesLoaded = downloadedCount > 0 || artworkLoaded;
 
                                 Dispatcher.Invoke(new Action(() =>
                                 {
                                     if (downloadedCount > 0)
                                     {
-                                        DisplayStatusMessage($"Downloaded {downloadedCount} RIP file(s) for job: {CurrentJob.file_name}.");
+                                        DisplayStatusMessage($"Downloaded {downloadedCount} RIP file(s) for job: {job.file_name}.");
                                     }
                                     else if (artworkLoaded)
                                     {
-                                        DisplayStatusMessage($"No RIP files found for job: {CurrentJob.file_name}. Loaded the artwork file instead.");
+                                        DisplayStatusMessage($"No RIP files found for job: {job.file_name}. Loaded the artwork file instead.");
                                     }
                                     else
                                     {
-                                        DisplayStatusMessage($"No RIP files or artwork found for job: {CurrentJob.file_name}.");
+                                        DisplayStatusMessage($"No RIP files or artwork found for job: {job.file_name}.");
                                     }
                                 }));
                             }
                             catch (Exception ripEx)
                             {
                                 log.ErrorFormat("Error fetching RIP files: {0}", ripEx);
-                                Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"Error fetching RIP files for job: {CurrentJob.file_name}.")));
+                                Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"Error fetching RIP files for job: {job.file_name}.")));
                             }
                             finally
                             {
-                                Dispatcher.Invoke(new Action(() => CompleteJobLoad()));
+                                Dispatcher.Invoke(new Action(() =>
+                                {
+                                    // A load that the reset timer already ended is left alone.
+                                    if (CurrentJob == job && filesLoaded)
+                                    {
+                                        CompleteJobLoad();
+                                    }
+                                    else if (CurrentJob == job)
+                                    {
+                                        // Nothing reached the temp folder, so the job is not marked printed.
+                                        ResetCurrentJob();
+                                        EnableJobEntry();
+                                    }
+                                }));
                             }
                         });
                     }
@@ -578,6 +607,11 @@ namespace IxnoVan
                             log.DebugFormat("Job loaded, artwork file path: {0}", download_to_path);
 
                             await DownloadFileToHotFolder(download_to_path, CurrentJob.artwork_file_path);
+
+                            if (CurrentJob != job)
+                            {
+                                return;
+                            }
 
                             // Check file for debug
                             if (File.Exists(download_to_path))
@@ -599,6 +633,11 @@ namespace IxnoVan
                             log.DebugFormat("Job loaded, artwork file path: {0}", art_path);
 
                             await DownloadFileToHotFolder(download_to_path, CurrentJob.artwork_file_path);
+
+                            if (CurrentJob != job)
+                            {
+                                return;
+                            }
 
                             // Check file for debug
                             if (File.Exists(download_to_path))
@@ -622,6 +661,10 @@ namespace IxnoVan
                                     CurrentJobFailed("Could not send data to Kornit to print.");
                                     Dispatcher.Invoke(new Action(() => DisplayStatusMessage($"Could not send data to Kornit to process.")));
                                 }
+                            }
+                            else
+                            {
+                                CurrentJobFailed("Could not send data to Kornit to print.");
                             }
                         }
 
@@ -713,8 +756,12 @@ namespace IxnoVan
                 }
 
                 // Everything in the temp folder is moved after each group, so each group's files
-                // reach the printer before the next group starts downloading.
-                CopyTempFilesToHotFolder();
+                // reach the printer before the next group starts downloading. Files that could not
+                // be moved leave the group's jobs missing.
+                if (!CopyTempFilesToHotFolder())
+                {
+                    loaded_job_ids.Clear();
+                }
 
                 // A job is missing when it got no RIP files and its group's artwork did not
                 // download.
@@ -823,10 +870,9 @@ namespace IxnoVan
             string[] parts = base_name.Split('_');
             if (parts.Length > 5)
             {
-                // ToString uses the current culture, so a machine with a comma decimal separator
-                // writes "12,5" into the name.
-                parts[4] = x_val.ToString();
-                parts[5] = y_val.ToString();
+                // The invariant culture keeps "12.5" on a machine with a comma decimal separator.
+                parts[4] = x_val.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                parts[5] = y_val.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
                 return $"{string.Join("_", parts)}{ext}";
             }
@@ -936,13 +982,13 @@ namespace IxnoVan
             }
         }
 
-        private void CopyTempFilesToHotFolder()
+        private bool CopyTempFilesToHotFolder()
         {
             try
             {
                 // This reads PrinterTempPath directly, without the "C:/tmp/art" fallback the
-                // callers use. If that setting is empty, the call throws and the catch below only
-                // logs it.
+                // callers use. If that setting is empty, the call throws and the catch below
+                // reports the failure to the caller.
                 var files = Directory.GetFiles(ConfigurationService.PrinterTempPath);
 
                 foreach (var file in files)
@@ -956,10 +1002,14 @@ namespace IxnoVan
                     File.Copy(file, dst_path, overwrite: true);
                     File.Delete(file);
                 }
+
+                return true;
             } 
             catch (Exception ex)
             {
                 log.DebugFormat("Could not copy files from temp to hot folder: {0}", ex);
+
+                return false;
             }
         }
 
