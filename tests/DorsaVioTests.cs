@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Xml;
@@ -100,26 +101,42 @@ namespace Tests
         {
             string cut = Servers.NewFolder();
             string hot = Servers.NewFolder();
+            var s3 = new RefusingS3();
+            s3.Start(5184);
             Servers.Set("cutFileOutPath", cut);
             Servers.Set("printerHotFolderPath", hot);
             try
             {
-                foreach (string name in new[] { "sheet.plt", "sheet.png", "sheet.xml", "sheet.pdf", "sheet.tmp" })
+                foreach (string name in new[] { "sheet.plt", "sheet.png", "sheet.xml", "sheet.pdf", "sheet.tmp", "upper.PNG" })
                 {
                     File.WriteAllText(Path.Combine(cut, name), name);
                 }
                 new BulkFileWatcher().Start();
                 WaitUntilEmpty(cut);
-                Assert.Equal(new[] { "sheet.pdf", "sheet.plt", "sheet.png", "sheet.xml" }, Directory.GetFiles(hot).Select(Path.GetFileName).OrderBy(n => n));
+                Assert.Equal(new[] { "sheet.pdf", "sheet.plt", "sheet.png", "sheet.xml", "upper.PNG" }, Directory.GetFiles(hot).Select(Path.GetFileName).OrderBy(n => n));
 
                 Servers.Set("storageLocation", "aws");
                 byte[] bytes = { 0, 1, 2, 250, 13, 10, 99 };
                 File.WriteAllBytes(Path.Combine(cut, "prefix-2101_sheet.plt"), bytes);
                 WaitUntilEmpty(cut);
                 Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(Servers.S3Folder, "cut-files", "out", "rip-01", "2101", "prefix-2101_sheet.plt")));
+
+                // A refused upload leaves the file, and a later check uploads it.
+                string retried = "prefix-2102_" + Guid.NewGuid().ToString("N") + ".plt";
+                Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", "http://127.0.0.1:5184");
+                File.WriteAllBytes(Path.Combine(cut, retried), bytes);
+                for (int tries = 0; tries < 100 && s3.Requests == 0; tries++)
+                {
+                    Thread.Sleep(100);
+                }
+                Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", "http://127.0.0.1:5182");
+                WaitUntilEmpty(cut);
+                Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(Servers.S3Folder, "cut-files", "out", "rip-01", "2102", retried)));
             }
             finally
             {
+                Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", "http://127.0.0.1:5182");
+                s3.Stop();
                 Servers.Set("storageLocation", "local");
             }
         }
@@ -134,7 +151,7 @@ namespace Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task FileUploaderSkipsANameWithoutAJobId()
+        public async System.Threading.Tasks.Task FileUploaderSkipsANameWithoutAJobIdAndKeepsAFileItCouldNotUpload()
         {
             string file = Path.Combine(Servers.NewFolder(), "prefix-abc_sheet.plt");
             File.WriteAllText(file, "cut");
@@ -143,6 +160,36 @@ namespace Tests
 
             Assert.True(File.Exists(file));
             Assert.False(Directory.Exists(Path.Combine(Servers.S3Folder, "cut-files", "out", "rip-01", "abc")));
+
+            string refused = Path.Combine(Path.GetDirectoryName(file), "prefix-2103_sheet.plt");
+            File.WriteAllText(refused, "cut");
+            var s3 = new RefusingS3();
+            s3.Start(5184);
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", "http://127.0.0.1:5184");
+            try
+            {
+                await Assert.ThrowsAnyAsync<Exception>(() => new FileUploader().StartUpload(refused));
+                Assert.True(File.Exists(refused));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", "http://127.0.0.1:5182");
+                s3.Stop();
+            }
+        }
+
+        /// <summary>
+        /// A bucket that refuses every request, as S3 does for credentials it does not accept.
+        /// </summary>
+        private class RefusingS3 : Stubs.StubServer
+        {
+            public int Requests;
+
+            protected override void Handle(HttpListenerContext context)
+            {
+                Requests++;
+                Reply(context, 403, "<Error><Code>AccessDenied</Code><Message>Access Denied</Message></Error>", "application/xml");
+            }
         }
 
         [Fact]

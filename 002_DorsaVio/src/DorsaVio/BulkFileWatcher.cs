@@ -154,9 +154,9 @@ namespace DorsaVio
             // Other files that are kept and moved to the printer hot folder - plt, png, xml and pdf
             string[] fileFilters = { ".plt", ".png", ".xml", ".pdf" };
 
-            // The extension keeps its dot and letter case, and the matches below are ordinal, so
-            // an upper-case extension fits neither list.
-            string extension = Path.GetExtension(changed_file_path);
+            // The extension keeps its dot and is lowered, so an upper-case extension fits the
+            // lists below too.
+            string extension = Path.GetExtension(changed_file_path).ToLowerInvariant();
 
             // A .plt whose write time equals lastRead skips the upload branch and is moved by the
             // branch below instead.
@@ -169,20 +169,28 @@ namespace DorsaVio
                 numberOfEmptyChecks = 0;
                 numberOfEmptyChecksToThrowError = 0;
 
-                // Depending on server option, path to our storage
-                if (ConfigurationService.StorageLocation == "aws")
+                try
                 {
-                    // Blocking on the upload keeps the timer stopped until the file is handled.
-                    // Upload errors are caught inside FileUploader.
-                    FileUploader upload = new FileUploader();
-                    upload.StartUpload(changed_file_path).Wait();
+                    // Depending on server option, path to our storage
+                    if (ConfigurationService.StorageLocation == "aws")
+                    {
+                        // Blocking on the upload keeps the timer stopped until the file is handled.
+                        // A failed upload throws here and leaves the file in place.
+                        FileUploader upload = new FileUploader();
+                        upload.StartUpload(changed_file_path).Wait();
+                    }
+                    else
+                    { // All local (default)  
+                        FileMover move = new FileMover();
+                        // Passing true only keeps the plain file name, so the name in the hot folder
+                        // is unchanged.
+                        move.Start(changed_file_path, ConfigurationService.PrinterHotFolderPath, true);
+                    }
                 }
-                else
-                { // All local (default)  
-                    FileMover move = new FileMover();
-                    // Passing true only keeps the plain file name, so the name in the hot folder
-                    // is unchanged.
-                    move.Start(changed_file_path, ConfigurationService.PrinterHotFolderPath, true);
+                catch (Exception ex)
+                {
+                    // The file stays in place and is picked up again on a later tick.
+                    log.DebugFormat(string.Format("Caught error, retrying upload later: {0}", ex.Message));
                 }
             }
             else

@@ -30,8 +30,8 @@ namespace DorsaVio
         private string uploadId;
 
         /// <summary>
-        /// Shared by all instances. Each upload replaces it with a client built from that
-        /// instance's credentials.
+        /// Shared by all instances. Each upload disposes it and replaces it with a client built
+        /// from that instance's credentials.
         /// </summary>
         private static IAmazonS3 s3Client;
 
@@ -98,6 +98,7 @@ namespace DorsaVio
         {
             log.DebugFormat("Loding credentials for upload and creating transfer utility.");
             
+            s3Client?.Dispose();
             s3Client = new AmazonS3Client(awsCredentials, bucketRegion);
             transferUtility = new TransferUtility(s3Client);
 
@@ -120,14 +121,14 @@ namespace DorsaVio
             // No separator is added after the prefix. "out/roland-01/" with id "123" and file
             // "p-123_a.plt" gives "out/roland-01/123/p-123_a.plt". The key keeps the full file
             // name, dash and id included.
-            this.uploadKey = string.Format(ConfigurationService.BucketUploadPrefix + uploadId + "/" + fileName);
+            this.uploadKey = ConfigurationService.BucketUploadPrefix + uploadId + "/" + fileName;
 
             log.DebugFormat("Upload key: {0}", uploadKey);
             
         }
 
         /// <summary>
-        /// Our main wrapper for the async upload; afterwards the local file is removed.
+        /// Our main wrapper for the async upload; once it succeeds the local file is removed.
         /// </summary>
         /// <returns></returns>
         private async Task UploadFileToS3Async()
@@ -148,25 +149,22 @@ namespace DorsaVio
                 // Real upload done here   
                 await transferUtility.UploadAsync(request);
 
+                log.DebugFormat(string.Format("Completed file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey));
+
+                // Remove the local file, only once it is in the bucket
+                ClearUploadedFile(uploadFile);
             }
             catch (AmazonS3Exception s3Exception)
             {
-                // S3 and other errors are only logged, so the caller waiting on StartUpload never
-                // sees an upload failure.
+                // S3 and other errors are logged and passed on, so the caller waiting on
+                // StartUpload sees the failure and the local file stays for a retry.
                 log.DebugFormat(s3Exception.Message);
+                throw;
             }
             catch (Exception ex)
             {
                 log.DebugFormat(ex.Message);
-            }
-            finally
-            {
-                // This also runs after a failed upload, so the local file is deleted either way
-                // and no retry happens.
-                log.DebugFormat(string.Format("Completed file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey));
-
-                // Remove the local file
-                ClearUploadedFile(uploadFile);
+                throw;
             }
         }
 

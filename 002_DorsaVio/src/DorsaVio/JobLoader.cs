@@ -2,6 +2,7 @@ using log4net;
 using Newtonsoft.Json;
 using RestSharp;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -182,8 +183,9 @@ namespace DorsaVio
             log.DebugFormat("Making API request for job data: {0}{1}", Services.ConfigurationService.ApiEndpoint, url_path);
             request.AddHeader("Authorization", string.Format("Token token={0}", Services.ConfigurationService.MachineToken));
 
-            // The printed length goes to the server under the name chunk_length.
-            request.AddParameter("chunk_length", height);
+            // The printed length goes to the server under the name chunk_length, with a decimal
+            // point whatever the machine's culture.
+            request.AddParameter("chunk_length", height.ToString(CultureInfo.InvariantCulture));
             request.AddParameter("employee_id", employee_id);
 
             var response = client.Execute(request);

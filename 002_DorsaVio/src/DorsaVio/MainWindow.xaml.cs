@@ -249,7 +249,7 @@ namespace DorsaVio
                 else
                 {
                     XmlDocument layout_xml = GetLayoutFromWasatch(this.CurrentPrintUnit());
-                    if(SubmitWasatchXml(layout_xml, this.CurrentPrintUnit()))
+                    if(layout_xml != null && SubmitWasatchXml(layout_xml, this.CurrentPrintUnit()))
                     {
                         /*Let the job load notify timer defined items*/
                         jobQueryInterval.Start();
@@ -637,10 +637,17 @@ namespace DorsaVio
             {
                 log.DebugFormat(string.Format("Batch ID was not null, loading batch data."));
                 CurrentBatch = jobLoader.GetCurrentBatch(this.OperatorId, clean_id);
-                GangQueue = jobLoader.FetchGangSheets(string.Format("print_batches/{0}", clean_id), this.OperatorId, ConfigurationService.VariantType);
-                CurrentWorkType = "batch";
-                PrintByOrder = CurrentBatch.print_by_order;
-                ProcessGangQueue();
+                if (CurrentBatch != null)
+                {
+                    GangQueue = jobLoader.FetchGangSheets(string.Format("print_batches/{0}", clean_id), this.OperatorId, ConfigurationService.VariantType);
+                    CurrentWorkType = "batch";
+                    PrintByOrder = CurrentBatch.print_by_order;
+                    ProcessGangQueue();
+                }
+                else
+                {
+                    CurrentJobFailed("No batch found to print.");
+                }
             }
             else
             {
@@ -771,9 +778,9 @@ namespace DorsaVio
             var request = new RestRequest(Method.GET);
             IRestResponse printQueueStatus = client.Execute(request);
             log.DebugFormat("Counting print queue items. Response from Wasatch XML: {0}", printQueueStatus.Content);
-            if (ReturnNumericStatusCode(printQueueStatus.StatusCode) == 200 && printQueueStatus.Content != null)
+            XDocument query = ParseQueueStatus(printQueueStatus.Content);
+            if (ReturnNumericStatusCode(printQueueStatus.StatusCode) == 200 && query != null)
             {
-                XDocument query = XDocument.Parse(printQueueStatus.Content);
                 foreach (var item in query.Descendants("PRINTQUEUE").Descendants("ITEM"))
                 {
                     if ((string)item.Attribute("layout") == "true")
@@ -951,9 +958,9 @@ namespace DorsaVio
             var request = new RestRequest(Method.GET);
             IRestResponse resp = client.Execute(request);
             log.DebugFormat(string.Format("Response from Wasatch XML: {0}", resp.Content));
-            if (resp.Content != null)
+            XDocument query = ParseQueueStatus(resp.Content);
+            if (query != null)
             {
-                XDocument query = XDocument.Parse(resp.Content);
                 foreach(var rip in query.Descendants("RIPQUEUE"))
                 {
                     var checkItems = rip.Elements("ITEM");
@@ -977,9 +984,9 @@ namespace DorsaVio
             var request = new RestRequest(Method.GET);
             IRestResponse resp = client.Execute(request);
             log.DebugFormat(string.Format("Response from Wasatch XML: {0}", resp.Content));
-            if (resp.Content != null)
+            XDocument query = ParseQueueStatus(resp.Content);
+            if (query != null)
             {
-                XDocument query = XDocument.Parse(resp.Content);
                 foreach (var print in query.Descendants("PRINTQUEUE"))
                 {
                     var checkItems = print.Elements("ITEM");
@@ -996,6 +1003,20 @@ namespace DorsaVio
             return false;
         }
 
+        /*Reads a Wasatch queue status reply. An unreachable server gives an empty body, so null means there is no status to read and the caller checks again later*/
+        private XDocument ParseQueueStatus(string content)
+        {
+            try
+            {
+                return XDocument.Parse(content ?? "");
+            }
+            catch (XmlException xmlEx)
+            {
+                log.DebugFormat("Wasatch queue status is not XML: {0}", xmlEx.Message);
+                return null;
+            }
+        }
+
         /*Checks the print queue for a layout item with the given output value*/
         private bool QueryforLayout(string PrintUnit, int output_value)
         {
@@ -1004,9 +1025,10 @@ namespace DorsaVio
             var request = new RestRequest(Method.GET);
             IRestResponse resp = client.Execute(request);
             log.DebugFormat(string.Format("Querying for Layout to Print. Response from Wasatch XML Status Code {0}: {1}", ReturnNumericStatusCode(resp.StatusCode), resp.Content));
-            if (resp.Content != null)
+            XDocument query = ParseQueueStatus(resp.Content);
+            if (query != null)
             {
-                if(XDocument.Parse(resp.Content)
+                if(query
                     .Descendants("PRINTQUEUE")
                     .Descendants("ITEM")
                     .Where(i => (string)i.Attribute("layout") == "true")
@@ -1034,7 +1056,11 @@ namespace DorsaVio
             if (ReturnNumericStatusCode(resp.StatusCode) == 200)
             {
                 log.DebugFormat(string.Format("Response from Wasatch XML: {0}", resp.Content));
-                XDocument query = XDocument.Parse(resp.Content);
+                XDocument query = ParseQueueStatus(resp.Content);
+                if (query == null)
+                {
+                    return null;
+                }
                 /*If there are items to print on the cut queue, we need to send a printed command for each one to start printing*/
                 List<string> printIndexes = new List<string>();
                 foreach (var rip in query.Descendants("ITEM"))
@@ -1069,7 +1095,7 @@ namespace DorsaVio
             var request = new RestRequest(Method.GET);
             IRestResponse resp = client.Execute(request);
             log.DebugFormat(string.Format("Response from Wasatch XML: {0}", resp.Content));
-            if (resp != null)
+            if (ReturnNumericStatusCode(resp.StatusCode) == 200)
             {
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.LoadXml(resp.Content);
@@ -1103,7 +1129,7 @@ namespace DorsaVio
                 var layoutHeights = xmlDoc.SelectSingleNode("/WASATCH/LAYOUT/@height");
                 if (layoutNotes != null && GangQueue.Count > 0)
                 {
-                    double height = Convert.ToDouble(layoutHeights.InnerText);
+                    double height = Convert.ToDouble(layoutHeights.InnerText, CultureInfo.InvariantCulture);
                     /*Adds the order or job number in the notes element of the layout*/
                     layoutNotes.InnerText = qrCodeContent;
                     /*Puts the height of the rip in the order data in db for validation checks later*/
@@ -1148,13 +1174,13 @@ namespace DorsaVio
             qrCode.SetAttribute("HEIGHT", ConfigurationService.QRCodeHeight);
             qrCode.SetAttribute("XPOSITION", ConfigurationService.QRCodeXPosition);
             double currentHeight;
-            if (!double.TryParse(layoutHeights.InnerText, out currentHeight) || double.IsNaN(currentHeight)) { currentHeight = 0; }
+            if (!double.TryParse(layoutHeights.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out currentHeight) || double.IsNaN(currentHeight)) { currentHeight = 0; }
             double yVal = Convert.ToDouble(currentHeight) + Convert.ToDouble(ConfigurationService.QRCodeMargin);
             if (ConfigurationService.QRCodePlacement == "TOP")
             {
                 yVal = Convert.ToDouble(ConfigurationService.QRCodeMargin);
             }
-            qrCode.SetAttribute("YPOSITION", yVal.ToString());
+            qrCode.SetAttribute("YPOSITION", yVal.ToString(CultureInfo.InvariantCulture));
             XmlNode layoutNode = wasatch_layout.SelectSingleNode("/WASATCH/LAYOUT");
             if (layoutNode != null)
             {
