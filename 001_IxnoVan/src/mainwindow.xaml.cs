@@ -260,9 +260,8 @@ namespace IxnoVan
             if (job_id != null)
             {
                 // Activity is reported only when a job id can be read from the file name. Files
-                // are moved to the hot folder only in that case too.
-
-                // Copy files from temp to printer hot folder, and mark the job once they are there
+                // are moved to the hot folder only in that case too, and the job is marked only
+                // once they are there.
                 if (!CopyTempFilesToHotFolder())
                 {
                     CurrentJobFailed("Could not move the files to the printer hot folder. Please contact a supervisor.");
