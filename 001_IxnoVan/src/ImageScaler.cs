@@ -24,7 +24,7 @@ namespace IxnoVan
         public Array CalculateArtworkScale(string networkPathToFile, Models.Job print_job)
         {
             //Create an array of doubles to hold the image scale multipliers
-            double[] __doubles= new double[3];
+            double[] artwork_scale = new double[3];
 
             //Set the current job so we know whether we're loading a youth pallet or adult pallet
             printJob = print_job;
@@ -42,9 +42,9 @@ namespace IxnoVan
             double new_width_in_inches = scale_multiplier * image_width_in_inches;
             double new_height_in_inches = scale_multiplier * image_height_in_inches;
             //Add the scale multipliers to the return array
-            __doubles.SetValue(new_width_in_inches, 0);
-            __doubles.SetValue(new_height_in_inches, 1);
-            __doubles.SetValue(scale_multiplier, 2);
+            artwork_scale.SetValue(new_width_in_inches, 0);
+            artwork_scale.SetValue(new_height_in_inches, 1);
+            artwork_scale.SetValue(scale_multiplier, 2);
             //Calculate how big the resized image will be
             int new_width = (int)(new_width_in_inches * artwork_image.HorizontalResolution);
             int new_height = (int)(new_height_in_inches * artwork_image.VerticalResolution);
@@ -73,7 +73,7 @@ namespace IxnoVan
             resized_image.Dispose();
             artwork_stream.Dispose();
 
-            return __doubles;
+            return artwork_scale;
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace IxnoVan
             // caller calculated.
             destImage.SetResolution(image.HorizontalResolution, image.VerticalResolution);
 
-            using (var graphics = System.Drawing.Graphics.FromImage((System.Drawing.Image)destImage))
+            using (var graphics = System.Drawing.Graphics.FromImage(destImage))
             {
                 // SourceCopy overwrites destination pixels, including alpha, instead of blending
                 // with the blank bitmap.

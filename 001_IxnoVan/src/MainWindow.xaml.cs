@@ -40,7 +40,7 @@ namespace IxnoVan
         private int OperatorId { get; set; }
         private Job CurrentJob { get; set; }
         private bool JobReady = true;
-        private string printer_hot_folder_path = $"{ConfigurationService.PrinterHotFolderPath}";
+        private string printer_hot_folder_path = ConfigurationService.PrinterHotFolderPath;
 
         public MainWindow()
         {
@@ -137,7 +137,7 @@ namespace IxnoVan
                 Dispatcher.Invoke(new Action(() => DisplayStatusMessage("Operator has been logged out. Please login to start printing.")));
 
                 // Reset operator to default
-                OperatorId = new int();
+                OperatorId = 0;
 
                 // Set focus on login
                 PinLoginField.Focus();
