@@ -27,8 +27,7 @@ namespace DorsaVio
             // Windows accepts the forward slash as a path separator.
             string destPath = output_folder + "/" + fileName;
 
-            String file_exists = file_path;
-            if (File.Exists(file_exists))
+            if (File.Exists(file_path))
             {
                 try
                 {

@@ -70,16 +70,16 @@ namespace DorsaVio
 
             // The queue must hold at least one sheet, since First throws on an empty queue. Only
             // the head sheet decides the order or job id and the chunk requested.
-            var is_a_gang = gang_queue.First();
+            var head_sheet = gang_queue.First();
             // When print_by_order is true, the order layout is used whatever the work type is.
             if (current_work_type == "order" | print_by_order == true)
             {
-                url_path = string.Format("print_orders/{0}/layout", is_a_gang.order_id);
+                url_path = string.Format("print_orders/{0}/layout", head_sheet.order_id);
 
             }
             else if (current_work_type == "job" || (current_work_type == "batch" && current_batch.print_type == "multi_print"))
             {
-                url_path = string.Format("print_jobs/{0}/layout", is_a_gang.job_id);
+                url_path = string.Format("print_jobs/{0}/layout", head_sheet.job_id);
             }
             else
             {
@@ -95,10 +95,10 @@ namespace DorsaVio
             request.AddParameter("employee_id", employee_id);
 
             //Add Chunked feature
-            if (is_a_gang.chunk_count > 1)
+            if (head_sheet.chunk_count > 1)
             {
-                log.InfoFormat(string.Format("Requesting chunk {0} of {1} for this layout.", is_a_gang.chunk, is_a_gang.chunk_count));
-                request.AddQueryParameter("chunk", is_a_gang.chunk.ToString());
+                log.InfoFormat(string.Format("Requesting chunk {0} of {1} for this layout.", head_sheet.chunk, head_sheet.chunk_count));
+                request.AddQueryParameter("chunk", head_sheet.chunk.ToString());
             }
 
             var response = client.Execute(request);

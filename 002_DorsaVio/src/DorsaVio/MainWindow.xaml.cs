@@ -885,11 +885,11 @@ namespace DorsaVio
             var cycleSheets = CurrentCycleSheets();
             /*Remove remnant files*/
             ClearDirectory(ConfigurationService.PrinterHotFolderPath);
-            foreach (GangSheet linePair in cycleSheets)
+            foreach (GangSheet sheet in cycleSheets)
             {
-                string destination = (string.Format("{0}\\{1}", ConfigurationService.PrinterHotFolderPath, linePair.filename));
-                log.DebugFormat("Download Path: " + destination + ", URL: " + linePair.url);
-                await DownloadFileToHotFolder(destination, linePair.url, cycleSheets.Count).ConfigureAwait(false);
+                string destination = (string.Format("{0}\\{1}", ConfigurationService.PrinterHotFolderPath, sheet.filename));
+                log.DebugFormat("Download Path: " + destination + ", URL: " + sheet.url);
+                await DownloadFileToHotFolder(destination, sheet.url, cycleSheets.Count).ConfigureAwait(false);
             }
         }
 
@@ -1147,9 +1147,9 @@ namespace DorsaVio
                         else if (CurrentWorkType == "batch" && CurrentBatch.print_type == "single_print")
                         {
                             height = height / CurrentBatch.jobs_count;
-                            foreach (GangSheet linePair in GangQueue)
+                            foreach (GangSheet sheet in GangQueue)
                             {
-                                jobLoader.PutOrderHeightInRalratia(height, this.OperatorId, linePair.order_id, linePair.job_id);
+                                jobLoader.PutOrderHeightInRalratia(height, this.OperatorId, sheet.order_id, sheet.job_id);
                             }
                         }
                         else if (CurrentWorkType == "batch")
@@ -1231,11 +1231,11 @@ namespace DorsaVio
             int nextRank = 0;
             if (GangQueue != null)
             {
-                foreach (GangSheet linePair in GangQueue)
+                foreach (GangSheet sheet in GangQueue)
                 {
-                    if (!string.IsNullOrEmpty(linePair.filename) && !filenameToShelfRank.ContainsKey(linePair.filename))
+                    if (!string.IsNullOrEmpty(sheet.filename) && !filenameToShelfRank.ContainsKey(sheet.filename))
                     {
-                        filenameToShelfRank[linePair.filename] = nextRank;
+                        filenameToShelfRank[sheet.filename] = nextRank;
                         nextRank++;
                     }
                 }
