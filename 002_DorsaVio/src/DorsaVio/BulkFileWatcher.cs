@@ -87,7 +87,7 @@ namespace DorsaVio
             foreach (FileInfo fileInformation in Files)
             {
                 string fileName = Path.GetFileName(fileInformation.FullName);
-                log.DebugFormat(string.Format("Found files in Caldera hotfolder: {0}.", fileName));
+                log.DebugFormat("Found files in Caldera hotfolder: {0}.", fileName);
 
                 OnProcessedFolderChanged(fileInformation.FullName);
             }
@@ -190,7 +190,7 @@ namespace DorsaVio
                 catch (Exception ex)
                 {
                     // The file stays in place and is picked up again on a later tick.
-                    log.DebugFormat(string.Format("Caught error, retrying upload later: {0}", ex.Message));
+                    log.DebugFormat("Caught error, retrying upload later: {0}", ex.Message);
                 }
             }
             else
@@ -224,7 +224,7 @@ namespace DorsaVio
                 catch (Exception ex)
                 {
                     // The file stays in place and is picked up again on a later tick.
-                    log.DebugFormat(string.Format("Caught error, retrying move later: {0}", ex.Message));
+                    log.DebugFormat("Caught error, retrying move later: {0}", ex.Message);
                 }
 
 

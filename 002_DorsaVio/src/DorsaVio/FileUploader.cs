@@ -144,12 +144,12 @@ namespace DorsaVio
                 };
 
 
-                log.DebugFormat(string.Format("Starting file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey));
+                log.DebugFormat("Starting file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey);
 
                 // Real upload done here   
                 await transferUtility.UploadAsync(request);
 
-                log.DebugFormat(string.Format("Completed file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey));
+                log.DebugFormat("Completed file upload!: {0} : {1}/{2}", uploadId, s3Bucket, uploadKey);
 
                 // Remove the local file, only once it is in the bucket
                 ClearUploadedFile(uploadFile);
@@ -180,7 +180,7 @@ namespace DorsaVio
             {
                 try
                 {
-                    File.Delete(string.Format("{0}", file_path));
+                    File.Delete(file_path);
                 }
                 catch (IOException)
                 {

@@ -64,7 +64,7 @@ namespace DorsaVio
 
         public XmlDocument FetchWasatchData(Queue<GangSheet> gang_queue, string current_work_type, bool print_by_order, int employee_id, Batch current_batch = null)
         {
-            log.InfoFormat(string.Format("Fetching Wasatch Layout: {0} print by order: {1}", current_work_type, print_by_order));
+            log.InfoFormat("Fetching Wasatch Layout: {0} print by order: {1}", current_work_type, print_by_order);
 
             var url_path = "";
 
@@ -97,7 +97,7 @@ namespace DorsaVio
             //Add Chunked feature
             if (head_sheet.chunk_count > 1)
             {
-                log.InfoFormat(string.Format("Requesting chunk {0} of {1} for this layout.", head_sheet.chunk, head_sheet.chunk_count));
+                log.InfoFormat("Requesting chunk {0} of {1} for this layout.", head_sheet.chunk, head_sheet.chunk_count);
                 request.AddQueryParameter("chunk", head_sheet.chunk.ToString());
             }
 
@@ -165,7 +165,7 @@ namespace DorsaVio
         public void PutOrderHeightInRalratia(double height, int employee_id, int order_id, int? job_id = null)
         {
 
-            log.InfoFormat(string.Format("Putting order data for id: {0} with height: {1}", order_id, height));
+            log.InfoFormat("Putting order data for id: {0} with height: {1}", order_id, height);
 
             var url_path = string.Format("print_orders/{0}", order_id);
 

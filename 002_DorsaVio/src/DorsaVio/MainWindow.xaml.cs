@@ -67,7 +67,7 @@ namespace DorsaVio
 
         private void SetTimers()
         {
-            log.DebugFormat(string.Format("Timers SET."));
+            log.DebugFormat("Timers SET.");
             var jobQueryIntervalSetting = int.Parse(ConfigurationService.JobQueryTimeInterval);
             var jobFailTimeOutSetting = int.Parse(ConfigurationService.JobFailTimeout);
             var fileCheckIntervalSetting = int.Parse(ConfigurationService.FileCheckInterval);
@@ -83,7 +83,7 @@ namespace DorsaVio
 
         private void DestroyAllTimers()
         {
-            log.DebugFormat(string.Format("Timers DESTROYED."));
+            log.DebugFormat("Timers DESTROYED.");
             if (jobQueryInterval != null)
             {
                 jobQueryInterval.Dispose();
@@ -100,7 +100,7 @@ namespace DorsaVio
 
         private void StopAllTimers()
         {
-            log.DebugFormat(string.Format("Timers STOPPED."));
+            log.DebugFormat("Timers STOPPED.");
             if (jobQueryInterval != null)
             {
                 jobQueryInterval.Stop();
@@ -117,7 +117,7 @@ namespace DorsaVio
 
         private void StartJobQuery()
         {
-            log.DebugFormat(string.Format("Timer for JOB QUERY STARTED."));
+            log.DebugFormat("Timer for JOB QUERY STARTED.");
             if (jobQueryInterval != null)
             {
                 jobQueryInterval.Start();
@@ -130,7 +130,7 @@ namespace DorsaVio
 
         private void StopJobQuery()
         {
-            log.DebugFormat(string.Format("Timer for JOB QUERY STOPPED."));
+            log.DebugFormat("Timer for JOB QUERY STOPPED.");
             if (jobQueryInterval != null)
             {
                 jobQueryInterval.Stop();
@@ -149,7 +149,7 @@ namespace DorsaVio
 
         private void StartCutJobQuery()
         {
-            log.DebugFormat(string.Format("Starting check for cut files after layout printed."));
+            log.DebugFormat("Starting check for cut files after layout printed.");
             fileCheckInterval.Start();
         }
 
@@ -223,26 +223,26 @@ namespace DorsaVio
 
         private void QueryQueue(object source, ElapsedEventArgs e)
         {
-            log.DebugFormat(string.Format("Timer to check for job queue elapsed."));
+            log.DebugFormat("Timer to check for job queue elapsed.");
             /*Stop timer if it's scheduled to keep hitting Wasatch*/
             jobQueryInterval.Stop();
 
             if (QueryWasatchRipQueue(this.CurrentPrintUnit()) && QueryWasatchPrintQueue(this.CurrentPrintUnit()))
             {
-                log.DebugFormat(string.Format("Rip queue is empty and print queue has items. Checking for layout in queue otherwise get layout."));
+                log.DebugFormat("Rip queue is empty and print queue has items. Checking for layout in queue otherwise get layout.");
                 if (QueryforLayout(this.CurrentPrintUnit(), 0) || QueryforLayout(this.CurrentPrintUnit(), 1))
                 {
-                    log.DebugFormat(string.Format("Layout found in print queue."));
+                    log.DebugFormat("Layout found in print queue.");
                     if (QueryforLayout(this.CurrentPrintUnit(), 1))
                     {
-                        log.DebugFormat(string.Format("Layout found with output true. Job is complete ripping."));
-                        log.DebugFormat(string.Format("Current job has completed ripping the layout."));
+                        log.DebugFormat("Layout found with output true. Job is complete ripping.");
+                        log.DebugFormat("Current job has completed ripping the layout.");
                         CompleteJobLoad();
                     }
                     else
                     {
                         /*Let the job load notify timer defined items*/
-                        log.DebugFormat(string.Format("No completed layout found, restarting the query to check again."));
+                        log.DebugFormat("No completed layout found, restarting the query to check again.");
                         jobQueryInterval.Start();
                     }
                 }
@@ -271,11 +271,11 @@ namespace DorsaVio
             /*Stop timer if it's scheduled to keep pinging queue*/
             fileCheckInterval.Stop();
 
-            log.DebugFormat(string.Format("Checking for cut jobs in print queue to print."));
+            log.DebugFormat("Checking for cut jobs in print queue to print.");
             var checkPrintQueueCutter = GetItemsFromPrintQueue(ConfigurationService.CutterPrintUnit, ConfigurationService.DeleteFromCutQueue);
             if (checkPrintQueueCutter != null && checkPrintQueueCutter.Count > 0)
             {
-                log.DebugFormat(string.Format("Jobs found in print queue for cutter. Sending print command for each to print and delete."));
+                log.DebugFormat("Jobs found in print queue for cutter. Sending print command for each to print and delete.");
                 foreach(string index in checkPrintQueueCutter)
                 {
                     XmlDocument printCommand = new XmlDocument();
@@ -300,7 +300,7 @@ namespace DorsaVio
 
         private void TimeOutCurrentJob(object source, ElapsedEventArgs e)
         {
-            log.DebugFormat(string.Format("Are there jobs in the rip queue?: " + !this.QueryWasatchRipQueue(this.CurrentPrintUnit())));
+            log.DebugFormat("Are there jobs in the rip queue?: " + !this.QueryWasatchRipQueue(this.CurrentPrintUnit()));
             if (this.QueryWasatchRipQueue(this.CurrentPrintUnit()))
             {
                 CurrentJobFailed("Timer elapsed for this job and it has failed.");
@@ -308,7 +308,7 @@ namespace DorsaVio
             }
             else
             {
-                log.DebugFormat(string.Format("Failure timeout elapsed, but rip jobs are still processing, restarting timer."));
+                log.DebugFormat("Failure timeout elapsed, but rip jobs are still processing, restarting timer.");
                 jobFailTimeOut.Start();
             }
         }
@@ -360,7 +360,7 @@ namespace DorsaVio
                 {
                     if ((CurrentWorkType != null && CurrentWorkType != "batch") || (CurrentBatch != null && CurrentBatch.print_type == "single_print" && !PrintByOrder))
                     {
-                        log.DebugFormat(string.Format("Work is not a batch, clearing the gangsheet queue. Current work type: {0}, Current batch {1}", CurrentWorkType, CurrentBatch?.id));
+                        log.DebugFormat("Work is not a batch, clearing the gangsheet queue. Current work type: {0}, Current batch {1}", CurrentWorkType, CurrentBatch?.id);
                         GangQueue = null;
                     }
                 }
@@ -384,7 +384,7 @@ namespace DorsaVio
         /*Removes the just-finished cycle's gang sheets from the queue*/
         private Queue<GangSheet> ResetCurrentCycle(GangSheet finished)
         {
-            log.DebugFormat(string.Format("Resetting order {0} job {1} chunk {2}. Count of gangsheets: {3}", finished.order_id, finished.job_id, finished.chunk, GangQueue.Count()));
+            log.DebugFormat("Resetting order {0} job {1} chunk {2}. Count of gangsheets: {3}", finished.order_id, finished.job_id, finished.chunk, GangQueue.Count());
             return PrintCycleService.WithoutCycle(GangQueue, finished, CurrentWorkType, PrintByOrder, CurrentBatch?.print_type);
         }
 
@@ -595,7 +595,7 @@ namespace DorsaVio
             }
             else
             {
-                log.DebugFormat(string.Format("File to delete no longer exists: {0}", file_path));
+                log.DebugFormat("File to delete no longer exists: {0}", file_path);
             }
         }
 
@@ -630,12 +630,12 @@ namespace DorsaVio
             /*This function looks out for batches first*/
             ClearDirectory(ConfigurationService.TempHotFolderPath);
             var clean_id = CleanId(id);
-            log.DebugFormat(string.Format("Starting request for id: {0}, printer: {1}", clean_id, this.CurrentPrintUnit()));
+            log.DebugFormat("Starting request for id: {0}, printer: {1}", clean_id, this.CurrentPrintUnit());
             this.Dispatcher.Invoke(() => DisplayStatusMessage(string.Format("ID clean is {0}.", clean_id)));
             var jobLoader = new JobLoader();
             if(!string.IsNullOrWhiteSpace(clean_id))
             {
-                log.DebugFormat(string.Format("Batch ID was not null, loading batch data."));
+                log.DebugFormat("Batch ID was not null, loading batch data.");
                 CurrentBatch = jobLoader.GetCurrentBatch(this.OperatorId, clean_id);
                 if (CurrentBatch != null)
                 {
@@ -651,11 +651,11 @@ namespace DorsaVio
             }
             else
             {
-                this.Dispatcher.Invoke(() => DisplayStatusMessage(string.Format("Batch ID invalid or blank. Checking for batch.")));
+                this.Dispatcher.Invoke(() => DisplayStatusMessage("Batch ID invalid or blank. Checking for batch."));
                 CurrentBatch = jobLoader.GetCurrentBatch(this.OperatorId, null);
                 if (CurrentBatch != null)
                 {
-                    this.Dispatcher.Invoke(() => DisplayStatusMessage(string.Format("Batch found. Loading batch data.")));
+                    this.Dispatcher.Invoke(() => DisplayStatusMessage("Batch found. Loading batch data."));
                     GangQueue = jobLoader.FetchGangSheets(string.Format("print_batches/{0}", CurrentBatch.id), this.OperatorId, ConfigurationService.VariantType);
                     CurrentWorkType = "batch";
                     PrintByOrder = CurrentBatch.print_by_order;
@@ -664,7 +664,7 @@ namespace DorsaVio
                 else
                 {
                     CurrentJobFailed("No batch found to print.");
-                    this.Dispatcher.Invoke(() => DisplayStatusMessage(string.Format("No batch found to print.")));
+                    this.Dispatcher.Invoke(() => DisplayStatusMessage("No batch found to print."));
                 }
 
             }
@@ -674,12 +674,12 @@ namespace DorsaVio
         {
             ClearDirectory(ConfigurationService.TempHotFolderPath);
             var clean_id = CleanId(id);
-            log.DebugFormat(string.Format("Starting request for id: {0}, printer: {1}", clean_id, this.CurrentPrintUnit()));
+            log.DebugFormat("Starting request for id: {0}, printer: {1}", clean_id, this.CurrentPrintUnit());
             this.Dispatcher.Invoke(() => DisplayStatusMessage(string.Format("ID clean is {0}.", clean_id)));
             var jobLoader = new JobLoader();
             if (!string.IsNullOrWhiteSpace(clean_id) && JobReady == true)
             {
-                log.DebugFormat(string.Format("Job ID was not null, loading job data."));
+                log.DebugFormat("Job ID was not null, loading job data.");
                 GangQueue = jobLoader.FetchGangSheets(string.Format("print_jobs/{0}", clean_id), this.OperatorId, ConfigurationService.VariantType);
                 CurrentWorkType = "job";
                 PrintByOrder = false;
@@ -691,12 +691,12 @@ namespace DorsaVio
         {
             ClearDirectory(ConfigurationService.TempHotFolderPath);
             var clean_id = CleanId(id);
-            log.DebugFormat(string.Format("Starting request for id: {0}, printer: {1}", clean_id, this.CurrentPrintUnit()));
+            log.DebugFormat("Starting request for id: {0}, printer: {1}", clean_id, this.CurrentPrintUnit());
             this.Dispatcher.Invoke(() => DisplayStatusMessage(string.Format("ID clean is {0}.", clean_id)));
             var jobLoader = new JobLoader();
             if (!string.IsNullOrWhiteSpace(clean_id) && JobReady == true)
             {
-                log.DebugFormat(string.Format("Order ID was not null, loading order data."));
+                log.DebugFormat("Order ID was not null, loading order data.");
                 GangQueue = jobLoader.FetchGangSheets(string.Format("print_orders/{0}", clean_id), this.OperatorId, ConfigurationService.VariantType);
                 CurrentWorkType = "order";
                 PrintByOrder = true;
@@ -887,7 +887,7 @@ namespace DorsaVio
             ClearDirectory(ConfigurationService.PrinterHotFolderPath);
             foreach (GangSheet sheet in cycleSheets)
             {
-                string destination = (string.Format("{0}\\{1}", ConfigurationService.PrinterHotFolderPath, sheet.filename));
+                string destination = string.Format("{0}\\{1}", ConfigurationService.PrinterHotFolderPath, sheet.filename);
                 log.DebugFormat("Download Path: " + destination + ", URL: " + sheet.url);
                 await DownloadFileToHotFolder(destination, sheet.url, cycleSheets.Count).ConfigureAwait(false);
             }
@@ -924,7 +924,7 @@ namespace DorsaVio
         {
             return Task.Run(() =>
            {
-               this.Dispatcher.Invoke(() => DisplayStatusMessage(string.Format(string.Format("Downloading {0} file(s): {1}", FileCount, FileUrl))));
+               this.Dispatcher.Invoke(() => DisplayStatusMessage(string.Format("Downloading {0} file(s): {1}", FileCount, FileUrl)));
                string fileNameOnly = Path.GetFileNameWithoutExtension(FileUrl);
                string decodedFileName = HttpUtility.UrlDecode(fileNameOnly);
                log.DebugFormat("File without extension from url is: {0}", decodedFileName);
@@ -937,7 +937,7 @@ namespace DorsaVio
                    }
                    catch (WebException ex)
                    {
-                       log.DebugFormat(string.Format("Could not download file: {0}", ex));
+                       log.DebugFormat("Could not download file: {0}", ex);
                        return LocalDestination;
                    }
                }
@@ -957,7 +957,7 @@ namespace DorsaVio
             var client = new RestClient(ConfigurationService.RipServerUri + "xmlQueueStatus.dyn?PRINTUNIT=" + PrintUnit);
             var request = new RestRequest(Method.GET);
             IRestResponse resp = client.Execute(request);
-            log.DebugFormat(string.Format("Response from Wasatch XML: {0}", resp.Content));
+            log.DebugFormat("Response from Wasatch XML: {0}", resp.Content);
             XDocument query = ParseQueueStatus(resp.Content);
             if (query != null)
             {
@@ -983,7 +983,7 @@ namespace DorsaVio
             var client = new RestClient(ConfigurationService.RipServerUri + "xmlQueueStatus.dyn?PRINTUNIT=" + PrintUnit);
             var request = new RestRequest(Method.GET);
             IRestResponse resp = client.Execute(request);
-            log.DebugFormat(string.Format("Response from Wasatch XML: {0}", resp.Content));
+            log.DebugFormat("Response from Wasatch XML: {0}", resp.Content);
             XDocument query = ParseQueueStatus(resp.Content);
             if (query != null)
             {
@@ -1024,7 +1024,7 @@ namespace DorsaVio
             var client = new RestClient(ConfigurationService.RipServerUri + "xmlQueueStatus.dyn?PRINTUNIT=" + PrintUnit);
             var request = new RestRequest(Method.GET);
             IRestResponse resp = client.Execute(request);
-            log.DebugFormat(string.Format("Querying for Layout to Print. Response from Wasatch XML Status Code {0}: {1}", ReturnNumericStatusCode(resp.StatusCode), resp.Content));
+            log.DebugFormat("Querying for Layout to Print. Response from Wasatch XML Status Code {0}: {1}", ReturnNumericStatusCode(resp.StatusCode), resp.Content);
             XDocument query = ParseQueueStatus(resp.Content);
             if (query != null)
             {
@@ -1055,7 +1055,7 @@ namespace DorsaVio
             IRestResponse resp = client.Execute(request);
             if (ReturnNumericStatusCode(resp.StatusCode) == 200)
             {
-                log.DebugFormat(string.Format("Response from Wasatch XML: {0}", resp.Content));
+                log.DebugFormat("Response from Wasatch XML: {0}", resp.Content);
                 XDocument query = ParseQueueStatus(resp.Content);
                 if (query == null)
                 {
@@ -1079,7 +1079,7 @@ namespace DorsaVio
                                                     "<WASATCH ACTION='JOB'>\r\n" +
                                                     "    <DELETE printunit=\"" + PrintUnit + "\" index=\"" + attrIndex.Value + "\" />\r\n" +
                                                     "</WASATCH> ");
-                        log.DebugFormat(string.Format("Sending delete command for already printed file: {0}", deleteItemCommand.InnerText));
+                        log.DebugFormat("Sending delete command for already printed file: {0}", deleteItemCommand.InnerText);
                         SubmitWasatchXml(deleteItemCommand, PrintUnit);
                     }
                 }
@@ -1094,7 +1094,7 @@ namespace DorsaVio
             var client = new RestClient(ConfigurationService.RipServerUri + "printQueueLayout.dyn?PRINTUNIT=" + PrintUnit + "&COPIES=1&NEST=" + ConfigurationService.NestType);
             var request = new RestRequest(Method.GET);
             IRestResponse resp = client.Execute(request);
-            log.DebugFormat(string.Format("Response from Wasatch XML: {0}", resp.Content));
+            log.DebugFormat("Response from Wasatch XML: {0}", resp.Content);
             if (ReturnNumericStatusCode(resp.StatusCode) == 200)
             {
                 XmlDocument xmlDoc = new XmlDocument();
@@ -1175,7 +1175,7 @@ namespace DorsaVio
             qrCode.SetAttribute("XPOSITION", ConfigurationService.QRCodeXPosition);
             double currentHeight;
             if (!double.TryParse(layoutHeights.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out currentHeight) || double.IsNaN(currentHeight)) { currentHeight = 0; }
-            double yVal = Convert.ToDouble(currentHeight) + Convert.ToDouble(ConfigurationService.QRCodeMargin);
+            double yVal = currentHeight + Convert.ToDouble(ConfigurationService.QRCodeMargin);
             if (ConfigurationService.QRCodePlacement == "TOP")
             {
                 yVal = Convert.ToDouble(ConfigurationService.QRCodeMargin);
