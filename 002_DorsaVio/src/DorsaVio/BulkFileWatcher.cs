@@ -22,7 +22,7 @@ namespace DorsaVio
         /// <summary>
         /// Read once when the watcher is created, so a changed setting needs a new instance.
         /// </summary>
-        private string RipHotFolder = ConfigurationService.CutFileOutputPath;
+        private string cutFileOutputPath = ConfigurationService.CutFileOutputPath;
 
         // Used for debugging RipWorks that's acting up
         private int numberOfChecks;
@@ -52,11 +52,11 @@ namespace DorsaVio
             this.fileCheckTimer.Enabled = true;
         }
 
-        private void CreateRipDirectory(string RipHotFolder)
+        private void CreateRipDirectory(string cutFileOutputPath)
         {
-            if (!Directory.Exists(RipHotFolder))
+            if (!Directory.Exists(cutFileOutputPath))
             {
-                Directory.CreateDirectory(RipHotFolder);
+                Directory.CreateDirectory(cutFileOutputPath);
             }
         }
 
@@ -74,10 +74,10 @@ namespace DorsaVio
             log.DebugFormat("Checking the output folder for the " + AddOrdinal(numberOfChecks) + " time.");
 
             // Recreated on each tick, so a deleted folder does not stop the checks.
-            CreateRipDirectory(RipHotFolder);
+            CreateRipDirectory(cutFileOutputPath);
 
             // Grab record of what's in the watched folder (RIP output folder) to iterate over all contents
-            DirectoryInfo outputFolder = new DirectoryInfo(RipHotFolder);
+            DirectoryInfo outputFolder = new DirectoryInfo(cutFileOutputPath);
 
             // Find all files in the directory, order by FIFO (otherwise, you'll get what Windows Explorer uses, i.e. Alphabetical by default)
             FileInfo[] Files = outputFolder.GetFiles().OrderBy(p => p.CreationTime).ToArray();
